@@ -28,6 +28,17 @@ internal class Messages
 	{
 		MessageBox.Show(message, "PMA Starter Kit Driver", MessageBoxButtons.OK, MessageBoxIcon.Stop);
 	}
+	/// <summary>
+	/// Progress lines for the host's output window; here they go to standard output.
+	/// </summary>
+	public static void DisplayMessage(string message)
+	{
+		Console.WriteLine(message);
+	}
+	public static void DisplayMessage(string format, object[] args)
+	{
+		Console.WriteLine(format, args);
+	}
 	public static void DisplayWarning(string message)
 	{
 		MessageBox.Show(message);

@@ -37,7 +37,7 @@ internal partial class Module1
                     if (registerCode <= 7)
                         *(byte*)item = Globals.Debugger.Registers.registers[(int)registerCode & 7];
                     else if (registerCode == 20)
-                        *(byte*)item = Globals.Debugger.Registers.accumulator;
+                        *(byte*)item = (byte)Globals.Debugger.Registers.accumulator;
                     else if (registerCode == 24)
                         *(short*)item = (short)Globals.Debugger.Registers.dataPointer;
                     else if (registerCode == 0x500)
@@ -246,6 +246,7 @@ internal partial class Module1
 
                 Globals.TargetBoard = board;
                 Globals.Debugger = new PmaDebugger(board);
+                bs = true;
             }
         }
         catch (Exception exception)
@@ -419,6 +420,7 @@ internal partial class Module1
             form.CustomHexFilePath = options.CustomHexFilePath;
             form.UseProgrammingConnector = options.UseProgrammingConnector;
             form.EraseFlash = options.EraseFlash;
+            form.EraseCodeSector = options.EraseCodeSector;
             form.EraseUserDataSector1 = options.EraseUserDataSector1;
             form.EraseUserDataSector2 = options.EraseUserDataSector2;
             form.LockSector0 = options.LockSector0;
@@ -434,6 +436,7 @@ internal partial class Module1
             options.CustomHexFilePath = form.CustomHexFilePath;
             options.UseProgrammingConnector = form.UseProgrammingConnector;
             options.EraseFlash = form.EraseFlash;
+            options.EraseCodeSector = form.EraseCodeSector;
             options.EraseUserDataSector1 = form.EraseUserDataSector1;
             options.EraseUserDataSector2 = form.EraseUserDataSector2;
             options.LockSector0 = form.LockSector0;

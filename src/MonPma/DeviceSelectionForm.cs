@@ -6,6 +6,7 @@ namespace MonPma
 	using System.Drawing;
 	using System.Runtime.InteropServices;
 	using System.Windows.Forms;
+	using Nuclear;
 	using UsbRfKitLib;
 
 	public class DeviceSelectionForm : Form

@@ -446,7 +446,7 @@ namespace UsbRfKitLib
 		{
 			// The board is disposed before the event is raised, so handlers receive a board that
 			// is already disposed.
-			masterBoard.Dispose();
+			((IDisposable)masterBoard).Dispose();
 			if (remove)
 				connectedBoards.Remove(masterBoard);
 			OnMasterBoardDisconnected(this, new MasterBoardChangedEventArgs(masterBoard));
