@@ -29,6 +29,8 @@ internal static unsafe class HostExample
             return 1;
         }
         Console.WriteLine("Target board: {0}", Globals.TargetBoard.SerialNumber);
+        // The host resets the target into Debug mode when the session starts.
+        Console.WriteLine("ResetTarget: PC 0x{0:X4}", Globals.Debugger.ResetTarget());
 
         PrintRegisters();
         REGISTERITEM item = new REGISTERITEM();

@@ -35,7 +35,7 @@ namespace UsbRfKitLib.Commands
                 int count = this.count;
                 int offset = this.offset;
 
-                for (int i = 0; count-- > 0; )
+                for (int i = 0; count-- > 0; ++i)
                 {
                     writeBuffer[i * 4 + 0] = 215;
                     // The write code is the DataType value itself. Reads send it plus 3.
@@ -59,7 +59,7 @@ namespace UsbRfKitLib.Commands
                 int count = this.count;
                 int offset = this.offset;
 
-                for (int i = 0; count-- > 0; )
+                for (int i = 0; count-- > 0; ++i)
                 {
                     // Same layout as above without the 215 prefix and without the pause.
                     writeBuffer[i * 3 + 0] = (byte)this.type;
