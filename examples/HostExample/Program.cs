@@ -23,6 +23,11 @@ internal static unsafe class HostExample
         foreach (MemoryRange range in Module1.MemoryMap)
             Console.WriteLine("Memory range: space 0x{0:X8} start 0x{1:X} length 0x{2:X} attributes {3}", range.Space, range.Start, range.Length, range.Attributes);
 
+        // The full setup dialog belongs to the project's options, before a session: its board
+        // choice opens and closes every board's port.
+        if (dialogs)
+            Module1.ShowSetupDialog(false);
+
         if (!Module1.InitializeTarget())
         {
             Console.WriteLine("InitializeTarget failed.");
@@ -75,7 +80,6 @@ internal static unsafe class HostExample
         if (dialogs)
         {
             Module1.OnSetupMenu(null);
-            Module1.ShowSetupDialog(false);
             Module1.ShowFlashDownloadDialog();
         }
         Console.WriteLine("DownloadToFlash = {0}", Module1.DownloadToFlash());
