@@ -45,15 +45,24 @@ public unsafe class DriverTests
     }
 
     /// <summary>
-    /// Starts a session on the given kits, as the host does, and resets the target into Debug mode.
+    /// A session on the given kits, started as the host does, with the target reset into Debug
+    /// mode; disposing it ends the session.
     /// </summary>
-    private static void Start(string devices, Options options)
+    private sealed class Session : IDisposable
     {
-        Devices(devices);
-        Globals.ProjectOptions = options;
-        Globals.DefaultBoardID = null;
-        Assert.True(Module1.InitializeTarget());
-        Globals.Debugger.ResetTarget();
+        public Session(string devices, Options options)
+        {
+            Devices(devices);
+            Globals.ProjectOptions = options;
+            Globals.DefaultBoardID = null;
+            Assert.True(Module1.InitializeTarget());
+            Globals.Debugger.ResetTarget();
+        }
+
+        public void Dispose()
+        {
+            Module1.UninitializeTarget();
+        }
     }
 
     private static byte[] FlashLine(int address)
@@ -107,18 +116,13 @@ public unsafe class DriverTests
         Options options = Options.Default;
         options.UseProgrammingConnector = true;
         string trace = Trace();
-        try
+        using (new Session("KIT00003", options))
         {
-            Start("KIT00003", options);
             Assert.True(Globals.TargetBoard.UseProgrammerFw);
             TYPEUNION value = new TYPEUNION();
             value.Byte = 0x42;
             Assert.Equal(0, Module1.AG_RegAcc(2, 20, &value));
             Assert.Equal(0x42, Globals.TargetBoard.ReadSfr(0xE0));
-        }
-        finally
-        {
-            Module1.UninitializeTarget();
         }
         string[] lines = File.ReadAllLines(trace);
         Assert.Contains("W 6C D3", lines);
@@ -129,8 +133,7 @@ public unsafe class DriverTests
     [Fact]
     public void AG_RegAccReadsAndWritesRegisters()
     {
-        Start("KIT00001", Options.Default);
-        try
+        using (new Session("KIT00001", Options.Default))
         {
             TYPEUNION value = new TYPEUNION();
             value.Byte = 0x5A;
@@ -153,17 +156,12 @@ public unsafe class DriverTests
             Assert.Equal(0, Module1.AG_RegAcc(1, 0x500, &value));
             Assert.Equal(unchecked((int)0xFF004321), value.Int);
         }
-        finally
-        {
-            Module1.UninitializeTarget();
-        }
     }
 
     [Fact]
     public void AG_RegAccAnswers3ForUnknownCodesAnd1WhileRunning()
     {
-        Start("KIT00001", Options.Default);
-        try
+        using (new Session("KIT00001", Options.Default))
         {
             TYPEUNION value = new TYPEUNION();
             Assert.Equal(3, Module1.AG_RegAcc(1, 99, &value));
@@ -179,10 +177,6 @@ public unsafe class DriverTests
             debugger.StopRunning();
             run.Join();
         }
-        finally
-        {
-            Module1.UninitializeTarget();
-        }
     }
 
     [Fact]
@@ -190,8 +184,7 @@ public unsafe class DriverTests
     {
         int pcCell = 0;
         Module1.uVisionPc = &pcCell;
-        Start("KIT00001", Options.Default);
-        try
+        using (new Session("KIT00001", Options.Default))
         {
             REGISTERITEM item = new REGISTERITEM();
             TYPEUNION value = new TYPEUNION();
@@ -219,17 +212,12 @@ public unsafe class DriverTests
             item.Id = 300;
             Assert.Equal(-1, Module1.UpdateRegister(&item, &value));
         }
-        finally
-        {
-            Module1.UninitializeTarget();
-        }
     }
 
     [Fact]
     public void RunControlStepsRunsAndResets()
     {
-        Start("KIT00001", Options.Default);
-        try
+        using (new Session("KIT00001", Options.Default))
         {
             PmaDebugger debugger = Globals.Debugger;
             Globals.TargetBoard.SetPc(0x4000);
@@ -249,17 +237,12 @@ public unsafe class DriverTests
             // Right after a reset, a breakpoint at the reset address is reported without a step.
             Assert.Equal(0, debugger.RapidSingleStepping(new List<int> { 0 }));
         }
-        finally
-        {
-            Module1.UninitializeTarget();
-        }
     }
 
     [Fact]
     public void MemoryWindowsKeepTheirCachesUntilTheTargetRuns()
     {
-        Start("KIT00001", Options.Default);
-        try
+        using (new Session("KIT00001", Options.Default))
         {
             PmaDebugger debugger = Globals.Debugger;
             MasterBoard board = Globals.TargetBoard;
@@ -297,17 +280,12 @@ public unsafe class DriverTests
                 Assert.Equal(new byte[] { 0, 2, 3 }, back.Take(3).ToArray());
             }
         }
-        finally
-        {
-            Module1.UninitializeTarget();
-        }
     }
 
     [Fact]
     public void DownloadToFlashProgramsAndVerifiesTheHexFile()
     {
-        Start("KIT00001", Options.Default);
-        try
+        using (new Session("KIT00001", Options.Default))
         {
             byte[] data = { 0x02, 0x40, 0x40, 0xE4, 0xF5, 0xA0 };
             Globals.ProjectHexFile = HexFile(0x4000, data);
@@ -322,17 +300,12 @@ public unsafe class DriverTests
             Assert.Equal(data, FlashLine(0x4020).Take(data.Length).ToArray());
             Assert.Equal(0xFF, FlashLine(0x4000)[0]);
         }
-        finally
-        {
-            Module1.UninitializeTarget();
-        }
     }
 
     [Fact]
     public void DownloadToFlashSkipsEachStepThatIsOff()
     {
-        Start("KIT00001", Options.Default);
-        try
+        using (new Session("KIT00001", Options.Default))
         {
             Globals.ProjectHexFile = HexFile(0x4000, new byte[] { 0x11, 0x22 });
             Assert.True(Module1.DownloadToFlash());
@@ -348,17 +321,12 @@ public unsafe class DriverTests
             Assert.Equal(OperationMode.Program, Globals.TargetBoard.OperationMode);
             Assert.Equal(new byte[] { 0x11, 0x22 }, FlashLine(0x4000).Take(2).ToArray());
         }
-        finally
-        {
-            Module1.UninitializeTarget();
-        }
     }
 
     [Fact]
     public void SectorLeftOutOfTheEraseKeepsItsBytes()
     {
-        Start("KIT00001", Options.Default);
-        try
+        using (new Session("KIT00001", Options.Default))
         {
             Globals.ProjectHexFile = HexFile(0x4000, new byte[] { 0x11 }, 0x5800, new byte[] { 0x55 }, 0x5840, new byte[] { 0x66 });
             Assert.True(Module1.DownloadToFlash());
@@ -370,17 +338,12 @@ public unsafe class DriverTests
             Assert.Equal(0x55, FlashLine(0x5800)[0]);
             Assert.Equal(0xFF, FlashLine(0x5840)[0]);
         }
-        finally
-        {
-            Module1.UninitializeTarget();
-        }
     }
 
     [Fact]
     public void VerifyFlashNamesTheFirstAddressThatDiffers()
     {
-        Start("KIT00001", Options.Default);
-        try
+        using (new Session("KIT00001", Options.Default))
         {
             Globals.ProjectHexFile = HexFile(0x4040, new byte[] { 0x11, 0x22, 0x33 });
             Assert.True(Module1.DownloadToFlash());
@@ -389,17 +352,12 @@ public unsafe class DriverTests
             Exception e = Assert.Throws<Exception>(() => FlashProgrammerToolkit.VerifyFlash(Globals.TargetBoard, other, false));
             Assert.Contains("0x4041", e.Message);
         }
-        finally
-        {
-            Module1.UninitializeTarget();
-        }
     }
 
     [Fact]
     public void ProgramFlashLocksTheChosenSectors()
     {
-        Start("KIT00001", Options.Default);
-        try
+        using (new Session("KIT00001", Options.Default))
         {
             MasterBoard board = Globals.TargetBoard;
             board.Reset(OperationMode.Program);
@@ -408,10 +366,6 @@ public unsafe class DriverTests
             FlashProgrammerToolkit.ProgramFlash(board, new PmaHexFile(HexFile(0x4000, new byte[] { 1 })), true, true, false);
             // The frame's CRC is good: ProgramFlash's closing status check would throw otherwise.
             Assert.Contains(File.ReadAllLines(trace), line => line.StartsWith("W 6C A5 03 "));
-        }
-        finally
-        {
-            Module1.UninitializeTarget();
         }
     }
 
@@ -444,14 +398,9 @@ public unsafe class DriverTests
     [Fact]
     public void GetTargetRevisionReadsTheRomAnswer()
     {
-        Start("KIT00001", Options.Default);
-        try
+        using (new Session("KIT00001", Options.Default))
         {
             Assert.Equal(0x00A2, FlashProgrammerToolkit.GetTargetRevision(Globals.TargetBoard, false));
-        }
-        finally
-        {
-            Module1.UninitializeTarget();
         }
     }
 
