@@ -61,14 +61,6 @@ public class LibraryTests
         }
     }
 
-    // An Intel HEX file holding data at address, then the end record.
-    private static byte[] HexImage(int address, byte[] data)
-    {
-        int sum = data.Length + (address >> 8) + address + data.Sum(b => b);
-        return Encoding.ASCII.GetBytes(string.Format(":{0:X2}{1:X4}00{2}{3:X2}\n:00000001FF\n", data.Length,
-            address, string.Concat(data.Select(b => b.ToString("X2"))), -sum & 0xFF));
-    }
-
     private static byte[] Bytes(int count, int first) => Enumerable.Range(first, count).Select(i => (byte)i).ToArray();
 
     // Programs the default programmer firmware into the kit's flash and starts it.
@@ -284,14 +276,12 @@ public class LibraryTests
         {
             MasterBoard board = session.Open();
             board.Reset(OperationMode.Program);
-            string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, HexImage(0x4000, Bytes(32, 0x10)));
-            board.ProgramPma(path);
-            File.Delete(path);
+            board.ProgramPma(DriverTests.HexFile(0x4000, Bytes(32, 0x10)));
             Assert.Equal(Bytes(32, 0x10), board.FlashLineRead(0x4000));
-            board.ProgramPma(HexImage(0x4000, Bytes(32, 0x20)));
+            board.ProgramPma(File.ReadAllBytes(DriverTests.HexFile(0x4000, Bytes(32, 0x20))));
             Assert.Equal(Bytes(32, 0x20), board.FlashLineRead(0x4000));
-            board.ProgramPma(new MemoryStream(HexImage(0x4000, Bytes(32, 0x30))));
+            using (Stream stream = File.OpenRead(DriverTests.HexFile(0x4000, Bytes(32, 0x30))))
+                board.ProgramPma(stream);
             Assert.Equal(Bytes(32, 0x30), board.FlashLineRead(0x4000));
         }
     }
