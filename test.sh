@@ -10,6 +10,7 @@ runner="$(dotnet nuget locals global-packages --list | sed 's/^[^:]*: *//')/xuni
 out=tests/bin/Debug/net48
 export LD_LIBRARY_PATH="$PWD/$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 status=0
+rm -f "$out/results.xml"
 xvfb-run -a mono "$runner" "$out/Tests.dll" -noshadow -parallel none -xml "$out/results.xml" "$@" || status=$?
 
 [ -f "$out/results.xml" ] || { echo "0 passed, 1 failed"; exit 1; }
