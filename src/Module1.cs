@@ -232,9 +232,12 @@ internal partial class Module1
                 if (Globals.ProjectOptions.UseProgrammingConnector)
                 {
                     // If the programmer firmware cannot be brought up, this returns false before
-                    // the board or debugger is stored.
+                    // the board or debugger is stored. Switching the manager off closes the port.
                     if (!FlashProgrammerToolkit.EnsureProgrammerIsRunning(board, true, true))
+                    {
+                        manager.Enabled = false;
                         return false;
+                    }
 
                     board.UseProgrammerFw = true;
                     board.EnableProgrammerInterface();

@@ -41,11 +41,11 @@ internal class Options
             options = new Options();
 
             // The fields are hex flags, serial number and hex file path, in the order ToString
-            // writes them. Fields after the third are ignored.
+            // writes them. Fields after the third are ignored, and so is ToString's closing zero.
             string [] sa = s.Split(new char [] { '|' });
             options.flags = Convert.ToUInt32(sa[0], 16);
             options.boardSerialNumber = sa[1];
-            options.customHexFilePath = sa[2];
+            options.customHexFilePath = sa[2].TrimEnd('\0');
         }
         catch (Exception) {
             options = Default;

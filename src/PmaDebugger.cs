@@ -168,13 +168,14 @@ internal class PmaDebugger : System.IDisposable {
 
     /// <summary>
     /// Needs at least one breakpoint, since breakpoints[0] is read. Only the first two entries are
-    /// armed on the board, but the loop ends when the PC matches any entry.
+    /// armed on the board, but the loop ends when the PC matches any entry, or on StopRunning.
     /// </summary>
     public int RunUntil(List<int> breakpoints) {
         this.targetIsRunning = true;
+        this.stop = false;
         // Stepping first keeps a breakpoint at the current PC from ending the run at once.
         this.Step(true);
-        while (breakpoints.Contains(this.currentPc) == false) {
+        while ((breakpoints.Contains(this.currentPc) == false) && (this.stop == false)) {
             // The second breakpoint goes into SFRs 0x9d (high byte) and 0x9c (low byte). For
             // example, 0x4a12 gives 0x4a and 0x12.
             if (breakpoints.Count == 2) {
@@ -206,9 +207,11 @@ internal class PmaDebugger : System.IDisposable {
     /// </summary>
     public int RunInterruptible() {
         this.targetIsRunning = true;
-        this.targetBoard.RunInterruptible();
-        // Discards a signal left by an earlier StopRunning, so the wait is for a new one.
+        this.isReset = false;
+        // Discards a signal left by an earlier StopRunning, so the wait is for a new one. This
+        // comes before the run starts, so a StopRunning right after the start is kept.
         this.waitHandle.Reset();
+        this.targetBoard.RunInterruptible();
         this.waitHandle.WaitOne();
         // A failure of this first read is ignored and its value dropped. Exceptions from the
         // second read reach the caller.
@@ -580,6 +583,8 @@ internal class PmaDebugger : System.IDisposable {
         int num2 = 0;
         now = DateTime.Now;
         DateTime time2 = now.AddMilliseconds(2000.0);
+        // The target leaves the reset address, so RapidSingleStepping steps again.
+        this.isReset = false;
         this.targetBoard.SingleStep();
         while ((System.DateTime.Now < time2) && (num2 < 2)) {
             try {

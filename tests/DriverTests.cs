@@ -236,6 +236,10 @@ public unsafe class DriverTests
             Assert.Equal(0, debugger.ResetTarget());
             // Right after a reset, a breakpoint at the reset address is reported without a step.
             Assert.Equal(0, debugger.RapidSingleStepping(new List<int> { 0 }));
+            // Once the target has run since the reset, a breakpoint at the PC is stepped off.
+            debugger.ResetTarget();
+            Assert.Equal(0x4020, debugger.RunUntil(new List<int> { 0x4020 }));
+            Assert.Equal(0x4021, debugger.RapidSingleStepping(new List<int> { 0x4020, 0x4021 }));
         }
     }
 

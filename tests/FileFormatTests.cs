@@ -84,8 +84,8 @@ public class FileFormatTests
         options.CacheXdata = false;
         options.BoardSerialNumber = "KIT00002";
         options.CustomHexFilePath = "/tmp/a.hex";
-        // The host stores the string up to its closing zero.
-        Options back = Options.FromString(options.ToString().TrimEnd('\0'));
+        // ToString's text, its closing zero included, reads back as it was.
+        Options back = Options.FromString(options.ToString());
         Assert.Equal("0000F5F7|KIT00002|/tmp/a.hex\0", back.ToString());
         Assert.True(back.LockSector0);
         Assert.False(back.CacheXdata);

@@ -45,8 +45,8 @@ namespace MonPma
 			}
 			catch
 			{
-				// Disposes the half-built form before rethrowing.
-				base.Dispose(true);
+				// Disposes the half-built form, detaching it from the manager, before rethrowing.
+				Dispose(true);
 				throw;
 			}
 		}
