@@ -303,6 +303,8 @@ public class LibraryTests
             board.SetPc(0x4321);
             Assert.Equal(0x4321, board.ReadPc());
             board.SetXData(0x20, 0x77);
+            board.SetXDataBlock(0x21, Bytes(2, 0x78));
+            Assert.Equal(Bytes(2, 0x78), board.ReadXDataBlock(0x21, 2));
             // A relayed raw write (an XDATA read on the target), then its answer fetched directly.
             board.I2CWrite(new byte[] { 0x1E, 0x20 }, 0, 2);
             board.UseProgrammerFw = false;

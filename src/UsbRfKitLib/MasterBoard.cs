@@ -266,12 +266,22 @@ namespace UsbRfKitLib
 
                 i2cImpl = new FtdiI2C(ftHandle);
 
-                // Bits set in PortDirection are outputs, so 0x1D0 makes bits 4, 6, 7 and 8
-                // outputs. This is the direction Reset restores, and 0x1D3 is the value Reset
-                // leaves, so keep these in step with Reset.
-                i2cImpl.PortDirection = 0x1d0;
-                i2cImpl.PortValue = 0x1d3;
-                i2cImpl.TransmitValue = 0x153;
+                try
+                {
+                    // Bits set in PortDirection are outputs, so 0x1D0 makes bits 4, 6, 7 and 8
+                    // outputs. This is the direction Reset restores, and 0x1D3 is the value Reset
+                    // leaves, so keep these in step with Reset.
+                    i2cImpl.PortDirection = 0x1d0;
+                    i2cImpl.PortValue = 0x1d3;
+                    i2cImpl.TransmitValue = 0x153;
+                }
+                catch
+                {
+                    // The handle is closed again, so a retry does not open a second one.
+                    ((IDisposable)i2cImpl).Dispose();
+                    i2cImpl = null;
+                    throw;
+                }
                 
                 // Set only after the open and the pin setup succeed, so a failed FT_OpenEx leaves
                 // the port marked closed.
@@ -1224,6 +1234,7 @@ namespace UsbRfKitLib
             {
                 throw new InvalidOperationException(string.Format("Operation mode '{0}' is not supported by method EraseSectors.", operationMode));
             }
+            CheckPortAOpen();
             Execute(new EraseSectorsCommand(sectors, useProgrammerFw), null);
         }
         
@@ -1244,6 +1255,7 @@ namespace UsbRfKitLib
             {
                 throw new InvalidOperationException(string.Format("Operation mode '{0}' is not supported by method EraseSectors.", operationMode));
             }
+            CheckPortAOpen();
             Execute(new EraseSectorsCommand(sectors, useProgrammerFw), transaction);
         }
 
@@ -1542,6 +1554,7 @@ namespace UsbRfKitLib
         /// </summary>
         public void EnableProgrammerInterface()
         {
+            CheckPortAOpen();
             // Sent immediately with the programmer flag false, whatever UseProgrammerFw holds.
             Execute(new I2CWriteCommand(new byte[] { 0xD3 }, 0, 1, false), null);
         }
@@ -1553,6 +1566,7 @@ namespace UsbRfKitLib
         /// </summary>
         public void DisableProgrammerInterface()
         {
+            CheckPortAOpen();
             // Sent immediately with the programmer flag false, whatever UseProgrammerFw holds.
             Execute(new I2CWriteCommand(new byte[] { 0xD4 }, 0, 1, false), null);
         }
@@ -1619,6 +1633,7 @@ namespace UsbRfKitLib
         /// <param name="count">The number of bytes to be written to the slave device.</param>
         public void I2CWrite(byte[] buffer, int offset, int count)
         {
+            CheckPortAOpen();
             Execute(new I2CWriteCommand(buffer, offset, count, useProgrammerFw), null);
         }
 
@@ -1637,6 +1652,7 @@ namespace UsbRfKitLib
         /// <param name="transaction">The transaction to which the command should be added.</param>
         public void I2CWrite(byte[] buffer, int offset, int count, Transaction transaction)
         {
+            CheckPortAOpen();
             Execute(new I2CWriteCommand(buffer, offset, count, useProgrammerFw), transaction);
         }
 
@@ -1654,6 +1670,7 @@ namespace UsbRfKitLib
         /// <param name="count">The number of bytes to be read from the slave device.</param>
         public void I2CRead(byte[] buffer, int offset, int count)
         {
+            CheckPortAOpen();
             // Always built with the programmer flag false, unlike I2CWrite, which passes
             // UseProgrammerFw.
             Execute(new I2CReadCommand(buffer, offset, count, false), null);
@@ -1674,6 +1691,7 @@ namespace UsbRfKitLib
         /// <param name="transaction">The transaction to which the command should be added.</param>
         public void I2CRead(byte[] buffer, int offset, int count, Transaction transaction)
         {
+            CheckPortAOpen();
             Execute(new I2CReadCommand(buffer, offset, count, false), transaction);
         }
         #endregion

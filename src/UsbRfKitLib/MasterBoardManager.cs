@@ -254,7 +254,7 @@ namespace UsbRfKitLib
 		///<value><i>true</i> if the USB dispatch thread is running, otherwise <i>false</i>.</value>
 		public bool IsMessageLoopRunning
 		{
-			// This becomes true only after the loop thread has created its form, not as soon as
+			// This becomes true once the loop thread has created its form, before
 			// CreateMessageLoop returns.
 			get { return messageFilterForm != null ; }
 		}
@@ -276,6 +276,13 @@ namespace UsbRfKitLib
 			// A background thread never keeps the process alive.
 			thread.IsBackground = true;
 			thread.Start();
+
+			// Returns once the loop thread has created its form and window, so a second call or
+			// CloseMessageLoop finds them.
+			while(thread.IsAlive && (messageFilterForm == null || !messageFilterForm.IsHandleCreated))
+			{
+				Thread.Sleep(1);
+			}
 		}
 
 		///<summary>
@@ -482,7 +489,9 @@ namespace UsbRfKitLib
 
 		private void Dispose(bool disposing)
 		{
-			if(!disposed)
+			// The finalizer touches no managed objects: it would have to invoke onto the loop
+			// thread and close boards that may already be finalized.
+			if(!disposed && disposing)
 			{
 				// These steps run before disposed is set, because these setters and
 				// CloseMessageLoop call CheckDisposed and would throw afterwards.

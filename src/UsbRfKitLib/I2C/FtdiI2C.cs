@@ -768,7 +768,7 @@ namespace UsbRfKitLib.I2C
 			// Result is bytes = frequency * ms / 8000, rounded up. At 100 kHz, 10 ms gives 100000
 			// * 10 / 8000 = 125 dummy bytes. A zero timeout gives 0 bytes, and then nothing is
 			// queued.
-			int byteCount = (int)Math.Ceiling(CalculateClockFrequency(clockDivisor) * millisecondsTimeout / (1000.0 * 2.0 * 4.0));
+			int byteCount = (int)Math.Ceiling((double)CalculateClockFrequency(clockDivisor) * millisecondsTimeout / (1000.0 * 2.0 * 4.0));
 			ExecuteCommand(new SleepCommand(this, byteCount), transaction);
 		}
 		/// <summary>
@@ -823,7 +823,7 @@ namespace UsbRfKitLib.I2C
 
 			// Result is bytes = frequency * us / 8000000, rounded up. At 100 kHz, 500 us gives
 			// 6.25, which rounds up to 7 bytes.
-			int byteCount = (int)Math.Ceiling(CalculateClockFrequency(clockDivisor) * microsecondsTimeout / (1000.0 * 1000.0 * 2 * 4));
+			int byteCount = (int)Math.Ceiling((double)CalculateClockFrequency(clockDivisor) * microsecondsTimeout / (1000.0 * 1000.0 * 2 * 4));
 			ExecuteCommand(new SleepCommand(this, byteCount), transaction);
 		}
 
@@ -925,10 +925,11 @@ namespace UsbRfKitLib.I2C
 		private void Flush()
 		{
 			// The whole queue is sent in one FT_Write, so commands queued by different helpers
-			// reach the device together.
+			// reach the device together. It is emptied first, so a failed write leaves no stale
+			// commands behind.
 			byte[] cmd = commandBuffer.ToArray();
-			WriteBytes(cmd);
 			commandBuffer.SetLength(0);
+			WriteBytes(cmd);
 		}
 		private void WriteBytes(byte[] buffer)
 		{
@@ -1071,8 +1072,9 @@ namespace UsbRfKitLib.I2C
 				throw new ArgumentOutOfRangeException("clockFrequency", clockFrequency, "The clock frequency cannot be less than 91Hz or more than 6MHz.");
 			}
 
-			// Integer division. At 100 kHz this gives 12000000 / 200000 - 1 = 59.
-			return (MasterClock / (2 * clockFrequency)) - 1;
+			// Integer division. At 100 kHz this gives 12000000 / 200000 - 1 = 59. The divisor is
+			// sent as 16 bits, so at 91 Hz 65933 is held to 0xffff, which reads back as 91 Hz.
+			return Math.Min((MasterClock / (2 * clockFrequency)) - 1, 0xffff);
 		}
 		private static int CalculateClockFrequency(int clockDivisor)
 		{
@@ -1343,6 +1345,7 @@ namespace UsbRfKitLib.I2C
 				// All queued commands are prepared and sent in one write, then answered by one
 				// read of the summed byte counts.
 				lock (owner.lockObj)
+				lock (items.SyncRoot)
 				{
 					int mpsseReadBytes = 0;
 					int mpsseReadOffset = 0;
