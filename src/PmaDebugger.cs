@@ -40,11 +40,7 @@ internal class PmaDebugger : System.IDisposable {
     }
 
     static PmaDebugger() {
-        byte[] buffer = new byte[3];
-        buffer[0] = 0xff;
-        buffer[1] = 0xff;
-        buffer[2] = 0xff;
-        PmaDebugger.targetAckBuffer = buffer;
+        PmaDebugger.targetAckBuffer = new byte[] { 0xff, 0xff, 0xff };
     }
 
     public PmaDebugger(MasterBoard targetBoard) {
@@ -52,56 +48,48 @@ internal class PmaDebugger : System.IDisposable {
         this.waitHandle = new System.Threading.AutoResetEvent(false);
         // 0x1880 code slots cover addresses 0x4000 to 0x587f. The initial attributes 3 and 6 leave
         // 0x8000 clear, so nothing counts as cached yet.
-        MemSlot[] slotArray1 = new MemSlot[0x1880];
-        this.codeCache = slotArray1;
+        this.codeCache = new MemSlot[0x1880];
         int index = 0;
-        if (0 < slotArray1.Length) {
-            MemSlot[] slotArray2 = this.codeCache;
+        if (0 < this.codeCache.Length) {
             do {
                 this.codeCache[index].Memory = 0;
                 this.codeCache[index].Attributes = 3;
                 index += 1;
             }
-            while (index < slotArray2.Length);
+            while (index < this.codeCache.Length);
         }
         // Idata cache covers addresses 0 to 0xff.
-        MemSlot[] slotArray3 = new MemSlot[0x100];
-        this.dataCache = slotArray3;
-        int num3 = 0;
-        if (0 < slotArray3.Length) {
-            MemSlot[] slotArray4 = this.dataCache;
+        this.dataCache = new MemSlot[0x100];
+        int dataIndex = 0;
+        if (0 < this.dataCache.Length) {
             do {
-                this.dataCache[num3].Memory = 0;
-                this.dataCache[num3].Attributes = 6;
-                num3 += 1;
+                this.dataCache[dataIndex].Memory = 0;
+                this.dataCache[dataIndex].Attributes = 6;
+                dataIndex += 1;
             }
-            while (num3 < slotArray4.Length);
+            while (dataIndex < this.dataCache.Length);
         }
         // SFR cache covers 0x80 to 0xff, indexed by address minus 0x80.
-        MemSlot[] slotArray5 = new MemSlot[0x80];
-        this.sfrCache = slotArray5;
-        int num5 = 0;
-        if (0 < slotArray5.Length) {
-            MemSlot[] slotArray6 = this.sfrCache;
+        this.sfrCache = new MemSlot[0x80];
+        int sfrIndex = 0;
+        if (0 < this.sfrCache.Length) {
             do {
-                this.sfrCache[num5].Memory = 0;
-                this.sfrCache[num5].Attributes = 6;
-                num5 += 1;
+                this.sfrCache[sfrIndex].Memory = 0;
+                this.sfrCache[sfrIndex].Attributes = 6;
+                sfrIndex += 1;
             }
-            while (num5 < slotArray6.Length);
+            while (sfrIndex < this.sfrCache.Length);
         }
         // Xdata cache covers only addresses 0 to 15.
-        MemSlot[] slotArray7 = new MemSlot[0x10];
-        this.xdataCache = slotArray7;
-        int num7 = 0;
-        if (0 < slotArray7.Length) {
-            MemSlot[] slotArray8 = this.xdataCache;
+        this.xdataCache = new MemSlot[0x10];
+        int xdataIndex = 0;
+        if (0 < this.xdataCache.Length) {
             do {
-                this.xdataCache[num7].Memory = 0;
-                this.xdataCache[num7].Attributes = 6;
-                num7 += 1;
+                this.xdataCache[xdataIndex].Memory = 0;
+                this.xdataCache[xdataIndex].Attributes = 6;
+                xdataIndex += 1;
             }
-            while (num7 < slotArray8.Length);
+            while (xdataIndex < this.xdataCache.Length);
         }
     }
 
@@ -135,7 +123,7 @@ internal class PmaDebugger : System.IDisposable {
         this.stop = false;
         while (count != 0) {
             count -= 1;
-            if (this.stop != false) {
+            if (this.stop) {
                 break;
             }
             // The PC is not read per step, only once after the loop.
@@ -151,7 +139,7 @@ internal class PmaDebugger : System.IDisposable {
         this.targetIsRunning = true;
         // Right after ResetTarget, a breakpoint at the reset address is reported without stepping.
         // Nothing ran, so the caches are kept.
-        if ((this.isReset != false) && (breakpoints.Contains(this.currentPc) != false)) {
+        if (this.isReset && breakpoints.Contains(this.currentPc)) {
             this.isReset = false;
         } else {
             this.stop = false;
@@ -159,7 +147,7 @@ internal class PmaDebugger : System.IDisposable {
             do {
                 this.Step(true);
             }
-            while ((breakpoints.Contains(this.currentPc) == false) && (this.stop == false));
+            while (!breakpoints.Contains(this.currentPc) && !this.stop);
             this.InvalidateCache();
         }
         this.targetIsRunning = false;
@@ -175,7 +163,7 @@ internal class PmaDebugger : System.IDisposable {
         this.stop = false;
         // Stepping first keeps a breakpoint at the current PC from ending the run at once.
         this.Step(true);
-        while ((breakpoints.Contains(this.currentPc) == false) && (this.stop == false)) {
+        while (!breakpoints.Contains(this.currentPc) && !this.stop) {
             // The second breakpoint goes into SFRs 0x9d (high byte) and 0x9c (low byte). For
             // example, 0x4a12 gives 0x4a and 0x12.
             if (breakpoints.Count == 2) {
@@ -183,17 +171,17 @@ internal class PmaDebugger : System.IDisposable {
                 this.targetBoard.SetSfr(0x9c, (breakpoints[1] & 0xff));
             }
             this.targetBoard.RunUntilBreakpoint(breakpoints[0]);
-            int num = 0;
+            int acknowledgements = 0;
             // Unlike Step, this wait has no time limit. It ends only on two successful writes in a
             // row or on StopRunning.
-            while ((num < 2) && (this.stop == false)) {
+            while ((acknowledgements < 2) && !this.stop) {
                 try {
                     this.targetBoard.I2CWrite(PmaDebugger.targetAckBuffer, 0, PmaDebugger.targetAckBuffer.Length);
-                    num += 1;
+                    acknowledgements += 1;
                     continue;
                 } catch (System.Exception) {}
                 // Reached only after a failed write; the count restarts.
-                num = 0;
+                acknowledgements = 0;
             }
             this.currentPc = this.targetBoard.ReadPc();
         }
@@ -263,39 +251,31 @@ internal class PmaDebugger : System.IDisposable {
     /// 0x187f.
     /// </summary>
     public ushort GetCodeAttribute(int address) {
-        ushort num2;
         if (!((address >= 0x4000) && (address <= 0x587f))) {
             return 0;
         }
-        num2 = codeCache[address - 0x4000].Attributes;
-        return num2;
+        return codeCache[address - 0x4000].Attributes;
     }
 
     public ushort GetSfrAttribute(int address) {
-        ushort num2;
         if (!((address >= 0x80) && (address <= 0xff))) {
             return 0;
         }
-        num2 = sfrCache[address - 0x80].Attributes;
-        return num2;
+        return sfrCache[address - 0x80].Attributes;
     }
 
     public ushort GetDataAttribute(int address) {
-        ushort num2;
         if (!((address >= 0) && (address <= 0xff))) {
             return 0;
         }
-        num2 =DataCache[address].Attributes;
-        return num2;
+        return DataCache[address].Attributes;
     }
 
     public ushort GetXdataAttribute(int address) {
-        ushort num2;
         if (!((address >= 0) && (address <= 15))) {
             return 0;
         }
-        num2 = XdataCache[address].Attributes;
-        return num2;
+        return XdataCache[address].Attributes;
     }
 
     /// <summary>
@@ -305,31 +285,29 @@ internal class PmaDebugger : System.IDisposable {
     public Registers8051 Registers {
         get {
             if (this.registers == null) {
-                Registers8051 registers;
                 this.registers = this.targetBoard.ReadRegisters();
-                registers = this.registers;
-                this.currentPc = registers.programCounter;
+                this.currentPc = this.registers.programCounter;
                 // Index 80 is decimal, which is SFR 0xD0 (PSW). Indices 0x60, 0x70, 1, 2 and 3 are
                 // ACC, B, SP, DPL and DPH at 0xE0, 0xF0, 0x81, 0x82 and 0x83.
-                this.sfrCache[80].Memory = (byte) registers.programStatusWord;
+                this.sfrCache[80].Memory = (byte) this.registers.programStatusWord;
                 this.sfrCache[80].Attributes = (ushort) (this.sfrCache[80].Attributes | 0x8000);
-                this.sfrCache[0x60].Memory = (byte) registers.accumulator;
+                this.sfrCache[0x60].Memory = (byte) this.registers.accumulator;
                 this.sfrCache[0x60].Attributes = (ushort) (this.sfrCache[0x60].Attributes | 0x8000);
-                this.sfrCache[0x70].Memory = (byte) registers.registerB;
+                this.sfrCache[0x70].Memory = (byte) this.registers.registerB;
                 this.sfrCache[0x70].Attributes = (ushort) (this.sfrCache[0x70].Attributes | 0x8000);
-                this.sfrCache[1].Memory = (byte) registers.stackPointer;
+                this.sfrCache[1].Memory = (byte) this.registers.stackPointer;
                 this.sfrCache[1].Attributes = (ushort) (this.sfrCache[1].Attributes | 0x8000);
-                this.sfrCache[2].Memory = (byte) registers.dataPointer;
+                this.sfrCache[2].Memory = (byte) this.registers.dataPointer;
                 this.sfrCache[2].Attributes = (ushort) (this.sfrCache[2].Attributes | 0x8000);
-                this.sfrCache[3].Memory = (byte) (registers.dataPointer >> 8);
+                this.sfrCache[3].Memory = (byte) (this.registers.dataPointer >> 8);
                 this.sfrCache[3].Attributes = (ushort) (this.sfrCache[3].Attributes | 0x8000);
                 int index = 0;
                 do {
                     // PSW bits 3-4 select the bank holding R0-R7. PSW 0x18 is bank 3, which fills
                     // idata slots 24 to 31.
-                    this.dataCache[(((registers.programStatusWord >> 3) & 3) * 8) + index].Memory = this.registers.registers[index];
-                    int num2 = (((registers.programStatusWord >> 3) & 3) * 8) + index;
-                    this.dataCache[num2].Attributes = (ushort) (this.dataCache[num2].Attributes | 0x8000);
+                    this.dataCache[(((this.registers.programStatusWord >> 3) & 3) * 8) + index].Memory = this.registers.registers[index];
+                    int slot = (((this.registers.programStatusWord >> 3) & 3) * 8) + index;
+                    this.dataCache[slot].Attributes = (ushort) (this.dataCache[slot].Attributes | 0x8000);
                     index += 1;
                 }
                 while (index < 8);
@@ -337,7 +315,7 @@ internal class PmaDebugger : System.IDisposable {
             return this.registers;
         }
         set {
-            int num;
+            int slot;
             // The board is written first, so a failed write leaves the caches unchanged.
             this.targetBoard.WriteRegisters(value);
             this.registers = value;
@@ -357,8 +335,8 @@ internal class PmaDebugger : System.IDisposable {
             int index = 0;
             do {
                 this.dataCache[(((this.registers.programStatusWord >> 3) & 3) * 8) + index].Memory = this.registers.registers[index];
-                num = (((this.registers.programStatusWord >> 3) & 3) * 8) + index;
-                this.dataCache[num].Attributes = (ushort) (this.dataCache[num].Attributes | 0x8000);
+                slot = (((this.registers.programStatusWord >> 3) & 3) * 8) + index;
+                this.dataCache[slot].Attributes = (ushort) (this.dataCache[slot].Attributes | 0x8000);
                 index += 1;
             }
             while (index < 8);
@@ -394,7 +372,7 @@ internal class PmaDebugger : System.IDisposable {
                 if (((address >= 0x4000) && (address <= 0x587f)) && ((this.codeCache[address - 0x4000].Attributes & 0x8000) != 0)) {
                     *buffer = this.codeCache[address - 0x4000].Memory;
                 } else {
-                    *((sbyte*) buffer) = 0;
+                    *buffer = 0;
                 }
                 address += 1;
                 count -= 1;
@@ -433,20 +411,20 @@ internal class PmaDebugger : System.IDisposable {
     /// 0x100 the same way.
     /// </summary>
     public unsafe void ReadIdataMemory(int address, byte* buffer, int count, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool forceUpdate) {
-        int num2;
+        int readAddress;
         Transaction transaction = null;
-        int num4 = 0;
+        int resultIndex = 0;
         if (address < 0x100) {
-            num2 = address;
-            for (int num3 = count; num3 != 0; num3 -= 1) {
-                if ((forceUpdate != false) || ((this.dataCache[num2].Attributes & 0x8000) == 0)) {
+            readAddress = address;
+            for (int remaining = count; remaining != 0; remaining -= 1) {
+                if (forceUpdate || ((this.dataCache[readAddress].Attributes & 0x8000) == 0)) {
                     if (transaction == null) {
                         transaction = this.targetBoard.CreateTransaction();
                     }
-                    this.targetBoard.ReadIdata(num2, transaction);
+                    this.targetBoard.ReadIdata(readAddress, transaction);
                 }
-                num2 += 1;
-                if (num2 >= 0x100) {
+                readAddress += 1;
+                if (readAddress >= 0x100) {
                     break;
                 }
             }
@@ -456,10 +434,8 @@ internal class PmaDebugger : System.IDisposable {
             }
             while (count > 0) {
                 // Same test as above: forceUpdate, or the slot is not cached.
-                if (((forceUpdate == false) && ((this.dataCache[address].Attributes & 0x8000) != 0)) == false) {
-                    int num6 = num4;
-                    num4 = num6 + 1;
-                    this.dataCache[address].Memory = (byte) (int) list[num6];
+                if (forceUpdate || ((this.dataCache[address].Attributes & 0x8000) == 0)) {
+                    this.dataCache[address].Memory = (byte) (int) list[resultIndex++];
                     this.dataCache[address].Attributes = (ushort) (this.dataCache[address].Attributes | 0x8000);
                 }
                 *buffer = this.dataCache[address].Memory;
@@ -496,9 +472,9 @@ internal class PmaDebugger : System.IDisposable {
     }
 
     public unsafe void ReadSfrMemory(int address, byte* buffer, int count, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool forceUpdate) {
-        int num3;
+        int readAddress;
         Transaction transaction = null;
-        int num6 = 0;
+        int resultIndex = 0;
         // A start below 0x80 is moved up and the count shortened. Address 0x70 with count 0x20
         // becomes address 0x80 with count 0x10. The first buffer byte then gets SFR 0x80.
         if (address < 0x80) {
@@ -508,16 +484,16 @@ internal class PmaDebugger : System.IDisposable {
             return;
         }
         if (count > 0) {
-            num3 = address;
-            for (int num4 = count; num4 != 0; num4 -= 1) {
-                if ((forceUpdate != false) || ((this.sfrCache[num3 - 0x80].Attributes & 0x8000) == 0)) {
+            readAddress = address;
+            for (int remaining = count; remaining != 0; remaining -= 1) {
+                if (forceUpdate || ((this.sfrCache[readAddress - 0x80].Attributes & 0x8000) == 0)) {
                     if (transaction == null) {
                         transaction = this.targetBoard.CreateTransaction();
                     }
-                    this.targetBoard.ReadSfr(num3, transaction);
+                    this.targetBoard.ReadSfr(readAddress, transaction);
                 }
-                num3 += 1;
-                if (num3 >= 0x100) {
+                readAddress += 1;
+                if (readAddress >= 0x100) {
                     break;
                 }
             }
@@ -528,10 +504,8 @@ internal class PmaDebugger : System.IDisposable {
             // The cache index stops at 0x80, matching the stop at address 0x100 above.
             int index = address - 0x80;
             while (count > 0) {
-                if (((forceUpdate == false) && ((this.sfrCache[index].Attributes & 0x8000) != 0)) == false) {
-                    int num7 = num6;
-                    num6 = num7 + 1;
-                    this.sfrCache[index].Memory = (byte) (int) list[num7];
+                if (forceUpdate || ((this.sfrCache[index].Attributes & 0x8000) == 0)) {
+                    this.sfrCache[index].Memory = (byte) (int) list[resultIndex++];
                     this.sfrCache[index].Attributes = (ushort) (this.sfrCache[index].Attributes | 0x8000);
                 }
                 *buffer = this.sfrCache[index].Memory;
@@ -579,22 +553,20 @@ internal class PmaDebugger : System.IDisposable {
     /// the caller to refresh.
     /// </summary>
     private void Step([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool updatePc) {
-        DateTime now;
-        int num2 = 0;
-        now = DateTime.Now;
-        DateTime time2 = now.AddMilliseconds(2000.0);
+        int acknowledgements = 0;
+        DateTime deadline = DateTime.Now.AddMilliseconds(2000.0);
         // The target leaves the reset address, so RapidSingleStepping steps again.
         this.isReset = false;
         this.targetBoard.SingleStep();
-        while ((System.DateTime.Now < time2) && (num2 < 2)) {
+        while ((System.DateTime.Now < deadline) && (acknowledgements < 2)) {
             try {
                 this.targetBoard.I2CWrite(PmaDebugger.targetAckBuffer, 0, PmaDebugger.targetAckBuffer.Length);
-                num2 += 1;
+                acknowledgements += 1;
             } catch (System.Exception) {
-                num2 = 0;
+                acknowledgements = 0;
             }
         }
-        if (updatePc != false) {
+        if (updatePc) {
             this.currentPc = this.targetBoard.ReadPc();
         }
     }
