@@ -242,7 +242,7 @@ internal partial class FlashProgrammerToolkit
 
 				if (bit != 0)
 				{
-					CRC ^= (0x1020) | 0x0001;
+					CRC ^= 0x1021;
 				}
 
 				b <<= 1;

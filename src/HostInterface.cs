@@ -15,7 +15,7 @@ internal partial class Module1
     /// <summary>
     /// True while a debug session holds a board and a debugger.
     /// </summary>
-    private static bool bs;
+    private static bool isTargetConnected;
 
     /// <summary>
     /// The ranges of the target's memory map, in the order dv received them.

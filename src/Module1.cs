@@ -15,14 +15,15 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Returns -1 when bs is false or on failure, 1 while the target runs, 3 for an unknown calling
-    /// code or register code, and 0 on success. Any exception clears bs, so later calls return -1.
+    /// Returns -1 when isTargetConnected is false or on failure, 1 while the target runs, 3 for an
+    /// unknown calling code or register code, and 0 on success. Any exception clears
+    /// isTargetConnected, so later calls return -1.
     /// </summary>
     internal static unsafe int AG_RegAcc(ushort uV3CallingCode, uint registerCode, TYPEUNION* item)
     {
         try
         {
-            if (!bs)
+            if (!isTargetConnected)
                 return -1;
 
             if (Globals.Debugger.IsTargetRunning)
@@ -35,7 +36,7 @@ internal partial class Module1
             {
                 case 1:
                     if (registerCode <= 7)
-                        *(byte*)item = Globals.Debugger.Registers.registers[(int)registerCode & 7];
+                        *(byte*)item = Globals.Debugger.Registers.registers[registerCode & 7];
                     else if (registerCode == 20)
                         *(byte*)item = (byte)Globals.Debugger.Registers.accumulator;
                     else if (registerCode == 24)
@@ -52,7 +53,7 @@ internal partial class Module1
                         // Each write reads the whole register set, changes one field and assigns
                         // the set back through Debugger.Registers.
                         registers = Globals.Debugger.Registers;
-                        registers.registers[(int)registerCode & 7] = *(byte*)item;
+                        registers.registers[registerCode & 7] = *(byte*)item;
                         Globals.Debugger.Registers = registers;
                     }
                     else if (registerCode == 20)
@@ -91,7 +92,7 @@ internal partial class Module1
         catch (Exception exception)
         {
             Messages.Error("Target lost!", exception);
-            bs = false;
+            isTargetConnected = false;
             return -1;
         }
     }
@@ -115,7 +116,7 @@ internal partial class Module1
     {
         try
         {
-            if (!bs)
+            if (!isTargetConnected)
                 return -1;
 
             if (Globals.Debugger.IsTargetRunning)
@@ -176,7 +177,7 @@ internal partial class Module1
         catch (Exception exception)
         {
             Messages.Error("Target lost!", exception);
-            bs = false;
+            isTargetConnected = false;
             return -1;
         }
     }
@@ -184,7 +185,7 @@ internal partial class Module1
     internal static void OnTargetLost(Exception exception)
     {
         Messages.Error("Target lost!", exception);
-        bs = false;
+        isTargetConnected = false;
     }
 
     internal static bool InitializeTarget()
@@ -249,7 +250,7 @@ internal partial class Module1
 
                 Globals.TargetBoard = board;
                 Globals.Debugger = new PmaDebugger(board);
-                bs = true;
+                isTargetConnected = true;
             }
         }
         catch (Exception exception)
@@ -295,7 +296,7 @@ internal partial class Module1
         }
         finally
         {
-            bs = false;
+            isTargetConnected = false;
             MasterBoardManager.Instance.Enabled = false;
             Globals.TargetBoard = null;
             if (Globals.Debugger != null)

@@ -42,10 +42,10 @@ internal class Options
 
             // The fields are hex flags, serial number and hex file path, in the order ToString
             // writes them. Fields after the third are ignored, and so is ToString's closing zero.
-            string [] sa = s.Split(new char [] { '|' });
-            options.flags = Convert.ToUInt32(sa[0], 16);
-            options.boardSerialNumber = sa[1];
-            options.customHexFilePath = sa[2].TrimEnd('\0');
+            string [] fields = s.Split(new char [] { '|' });
+            options.flags = Convert.ToUInt32(fields[0], 16);
+            options.boardSerialNumber = fields[1];
+            options.customHexFilePath = fields[2].TrimEnd('\0');
         }
         catch (Exception) {
             options = Default;
@@ -60,7 +60,6 @@ internal class Options
     /// </summary>
     public unsafe void WriteToBuffer(sbyte *buffer, int bufferSize)
     {
-        IntPtr p = new IntPtr(buffer);
         // Encoding.Default is the system ANSI code page, so characters outside it do not survive
         // the round trip.
         byte [] bytes = System.Text.Encoding.Default.GetBytes(ToString());
@@ -70,7 +69,7 @@ internal class Options
             length = bufferSize;
         }
 
-        Marshal.Copy(bytes, 0, p, length);
+        Marshal.Copy(bytes, 0, new IntPtr(buffer), length);
     }
 
     public override string ToString()

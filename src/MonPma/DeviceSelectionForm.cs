@@ -28,9 +28,7 @@ namespace MonPma
 				MasterBoardManager manager = MasterBoardManager.Instance;
 				// Reading Handle creates the window handle now, so the manager receives a real
 				// handle rather than zero.
-				IntPtr handle = this.Handle;
-
-				manager.WindowHandle = handle;
+				manager.WindowHandle = this.Handle;
 				manager.MasterBoardConnected += OnMasterBoardConnected;
 				manager.MasterBoardDisconnected += OnMasterBoardDisconnected;
 				manager.IsMessageFilteringEnabled = true;
@@ -39,8 +37,7 @@ namespace MonPma
 				MasterBoard[] boards = manager.GetConnectedMasterBoards();
 				for (int i = 0; i < boards.Length; ++i)
 				{
-					MasterBoard board = boards[i];
-					AddBoard(board);
+					AddBoard(boards[i]);
 				}
 			}
 			catch
