@@ -225,7 +225,7 @@ namespace UsbRfKitLib
             }
 
             // First 32 bits of the tag must be CafeBabe
-            if(BitConverter.ToUInt32(buffer, 0) != (uint)0xCAFEBABE)
+            if(BitConverter.ToUInt32(buffer, 0) != 0xCAFEBABE)
             {
                 // A missing tag means the EEPROM holds no extended info, so callers get null
                 // instead of an exception.
@@ -432,7 +432,7 @@ namespace UsbRfKitLib
                 System.Threading.Thread.Sleep(40);
 
                 // Send reset value + RESETN
-                i2cImpl.PortValue = statusDebug | (statusProg << 1) | (1 << 4) | 0x40 | 0x100;
+                i2cImpl.PortValue = statusDebug | (statusProg << 1) | (1 << XRESET) | 0x40 | 0x100;
 
                 // Gives the MCU 10 ms after bit 0x10 rises before the mode lines are released.
                 System.Threading.Thread.Sleep(10);
@@ -670,7 +670,6 @@ namespace UsbRfKitLib
             // written or verified.
             int programLength = buffer.Length >= 0x4000 ? buffer.Length - 0x4000 : 0;
 
-            #region New code
             EraseSectors(0x3);  // Erase both sectors, for extra flash life.
             // A nonzero error count right after the erase aborts before any byte is written.
             Status status = ReadStatus();
@@ -697,7 +696,6 @@ namespace UsbRfKitLib
                     throw new ApplicationException("Verify flash failed.");
                 }
             }
-            #endregion
         }
 
         /// <summary>

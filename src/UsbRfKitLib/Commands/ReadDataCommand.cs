@@ -30,7 +30,7 @@ namespace UsbRfKitLib.Commands
                 byte[] writeBuffer = new byte[4];
 
                 writeBuffer[0] = 214;
-                writeBuffer[1] = (byte)1;
+                writeBuffer[1] = 1;
                 // The read code is type + 3, as in ReadDataBlockCommand. Only the low byte of
                 // address is sent.
                 writeBuffer[2] = (byte)((byte)this.type + 3);

@@ -346,10 +346,10 @@ namespace UsbRfKitLib.I2C
 				{
 					// A rejected frequency throws here, before anything is queued, leaving the
 					// device and clockDivisor unchanged.
-					int tmp = CalculateClockDivisor(value);
-					MpsseSetClockDivisor(tmp);
+					int divisor = CalculateClockDivisor(value);
+					MpsseSetClockDivisor(divisor);
 					Flush();
-					clockDivisor = tmp;
+					clockDivisor = divisor;
 				}
 			}
 		}
